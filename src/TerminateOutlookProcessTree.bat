@@ -1,0 +1,1 @@
+taskkill /F /T /IM OUTLOOK.EXE

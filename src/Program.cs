@@ -41,14 +41,12 @@ namespace CVEdgeDriveAddinConfigBuilder
             }
 
             logFile = String.Format("{0}\\{1}.log", logFolder, "CvEdgeDriveAddInConfigBuilder");
-            logMsg("\n\n************************************************************************************  CVEdgeDriveAddinConfigBuilder.log -- BEGIN *********************************************************************\n");            
 
             // Remove the log file if it is 1 hour old or older.
             if (File.Exists(logFile))
             {
                 // A log file last written an hour or more ago is deleted, so the log only holds
-                // recent runs. The BEGIN banner above is written before this check and can be
-                // removed along with the old file.
+                // recent runs.
                 if ((DateTime.Now - File.GetLastWriteTime(logFile)).TotalHours >= 1)
                 {
                     File.Delete(logFile);
@@ -65,6 +63,7 @@ namespace CVEdgeDriveAddinConfigBuilder
             {
                 return;
             }
+            logMsg("\n\n************************************************************************************  CVEdgeDriveAddinConfigBuilder.log -- BEGIN *********************************************************************\n");            
             foreach (string arg in args)
             {
                 if (arg == "-h")

@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace CVEdgeDriveAddinConfigBuilder
 {
@@ -201,6 +202,7 @@ namespace CVEdgeDriveAddinConfigBuilder
                 if (key == null)
                 {
                     logMsg(func, String.Format("Failed to open registry key {0}.", keypath));
+                    return;
                 }
                 // A missing LoadBehavior value defaults to 0, reads as "0", and is then set to 3.
                 string lbval = key.GetValue(valueName, 0).ToString();
@@ -209,6 +211,7 @@ namespace CVEdgeDriveAddinConfigBuilder
                     key.SetValue(valueName, value, RegistryValueKind.DWord);
                     logMsg(func, String.Format("{0} under key {1} is reset from {2} to {3}.", valueName, keypath, lbval, value));
                 }
+                key.Close();
             }
             catch(Exception ex)
             {
@@ -288,10 +291,12 @@ namespace CVEdgeDriveAddinConfigBuilder
             proc.StartInfo.CreateNoWindow = true;
             proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             proc.Start();
+            Task<string> stderrRead = proc.StandardError.ReadToEndAsync();
+            Task<string> stdoutRead = proc.StandardOutput.ReadToEndAsync();
             proc.WaitForExit();            
-            logMsg(func, proc.StandardError.ReadToEnd());
+            logMsg(func, stderrRead.Result);
             proc.WaitForExit();            
-            logMsg(func, proc.StandardOutput.ReadToEnd());
+            logMsg(func, stdoutRead.Result);
             proc.WaitForExit();            
             logMsg(func, String.Format("Install script is run: {0}", scriptFile));
             if (File.Exists(scriptFile))
@@ -367,13 +372,15 @@ namespace CVEdgeDriveAddinConfigBuilder
             proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             logMsg(func, String.Format("Uninstall script is about to run: {0}", scriptFile));
             proc.Start();
+            Task<string> stderrRead = proc.StandardError.ReadToEndAsync();
+            Task<string> stdoutRead = proc.StandardOutput.ReadToEndAsync();
             proc.WaitForExit();
-            string stderr = proc.StandardError.ReadToEnd();
+            string stderr = stderrRead.Result;
             if(stderr.Length > 0){
                 logMsg(func, stderr);
             }
             proc.WaitForExit();
-            string stdout = proc.StandardOutput.ReadToEnd();
+            string stdout = stdoutRead.Result;
             if(stdout.Length > 0){
                 logMsg(func, stdout);
             }
@@ -413,13 +420,15 @@ namespace CVEdgeDriveAddinConfigBuilder
 
             proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             proc.Start();
+            Task<string> stderrRead = proc.StandardError.ReadToEndAsync();
+            Task<string> stdoutRead = proc.StandardOutput.ReadToEndAsync();
             proc.WaitForExit();
-            string stderr = proc.StandardError.ReadToEnd();
+            string stderr = stderrRead.Result;
             if(stderr.Length > 0){
                 logMsg(func, stderr);
             }
             proc.WaitForExit();
-            string stdout = proc.StandardOutput.ReadToEnd();
+            string stdout = stdoutRead.Result;
             if(stdout.Length > 0){
                 logMsg(func, stdout);
             }
@@ -466,22 +475,29 @@ namespace CVEdgeDriveAddinConfigBuilder
                     // iterate through each sub key to find the displayName with value = AppName
                     foreach (String subKeyName in subKeyNames)
                     {
-                        RegistryKey uninstallKey = localKeyHKLM.OpenSubKey(key + "\\" + subKeyName);
-                        object displayName = uninstallKey.GetValue("DisplayName");
-                        // The match is exact and case-sensitive, and the first matching entry
-                        // wins.
-                        if (displayName != null && displayName.ToString() == AppName)
+                        using (RegistryKey uninstallKey = localKeyHKLM.OpenSubKey(key + "\\" + subKeyName))
                         {
-                            displayName = uninstallKey.GetValue("UninstallString");
-                            uninstallString = displayName.ToString();
-                            logMsg("FindInstalled", " uninstallString is " + uninstallString);
-                            return true;
+                            // A subkey that is gone by now is passed over.
+                            object displayName = uninstallKey?.GetValue("DisplayName");
+                            // The match is exact and case-sensitive, and the first matching entry
+                            // that holds an UninstallString wins.
+                            if (displayName != null && displayName.ToString() == AppName && uninstallKey.GetValue("UninstallString") != null)
+                            {
+                                displayName = uninstallKey.GetValue("UninstallString");
+                                uninstallString = displayName.ToString();
+                                logMsg("FindInstalled", " uninstallString is " + uninstallString);
+                                return true;
+                            }
                         }
                     }
                 }
                 catch (Exception e)
                 {
                     logMsg("FindInstalled", "Following exception occured...." + e.ToString());
+                }
+                finally
+                {
+                    subKeys?.Close();
                 }
             }
             return false;

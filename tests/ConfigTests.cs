@@ -46,6 +46,15 @@ namespace CVEdgeDriveAddinConfigBuilder.Tests
         }
 
         [Fact]
+        public void WithoutAddinKey_ConfigIsWrittenAndOnlyTheMissingKeyLogged()
+        {
+            string log = Run("-webconsolename", "console.example", "-outputpath", WorkDir);
+            Assert.True(File.Exists(Path.Combine(WorkDir, "CVEdgeDriveAddin.Config.xml")));
+            Assert.Contains("Failed to open registry key " + AddinKey + ".", log);
+            Assert.DoesNotContain("Failed to update LoadBehavior", log);
+        }
+
+        [Fact]
         public void WithoutOutputPath_ConfigGoesUnderCommonApplicationData()
         {
             Run("-webconsolename", "console.example");

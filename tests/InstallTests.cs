@@ -15,5 +15,14 @@ namespace CVEdgeDriveAddinConfigBuilder.Tests
             Assert.Empty(Directory.GetFileSystemEntries(WorkDir));
             Assert.False(File.Exists(DefaultConfig));
         }
+
+        [Fact]
+        public void TalkativeInstaller_RunEndsWithItsOutputLogged()
+        {
+            Tool("CVInstaller.exe", "seq 20000");
+            string log = Run("-install");
+            Assert.Contains("\n19999\n20000\n", log);
+            Assert.Contains("Install script is removed: install.bat", log);
+        }
     }
 }

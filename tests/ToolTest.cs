@@ -29,6 +29,7 @@ namespace CVEdgeDriveAddinConfigBuilder.Tests
         }
 
         protected readonly string WorkDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string ToolDir => Path.Combine(WorkDir, "tools");
 
         protected ToolTest()
         {
@@ -50,13 +51,25 @@ namespace CVEdgeDriveAddinConfigBuilder.Tests
             start.UseShellExecute = false;
             start.WorkingDirectory = WorkDir;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            start.EnvironmentVariables["PATH"] = ToolDir + ":" + Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             using (Process proc = Process.Start(start))
             {
-                proc.WaitForExit();
+                if (!proc.WaitForExit(60000))
+                {
+                    proc.Kill();
+                    Assert.Fail("the run did not end");
+                }
             }
             string after = File.ReadAllText(LogFile);
             return after.StartsWith(before) ? after.Substring(before.Length) : after;
+        }
+
+        /// <summary>Puts an sh script under that name before the stand-ins on the run's PATH.</summary>
+        protected void Tool(string name, string script)
+        {
+            string path = Path.Combine(Directory.CreateDirectory(ToolDir).FullName, name);
+            File.WriteAllText(path, "#!/bin/sh\n" + script + "\n");
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 
         protected static void SetValue(string keyPath, string name, object value)

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CVEdgeDriveAddinConfigBuilder.Tests
@@ -39,6 +40,34 @@ namespace CVEdgeDriveAddinConfigBuilder.Tests
             Assert.Contains("uninstall -- MsiExec.exe /X " + StoreGuid + " /qn", log);
             Assert.Contains("uninstall -- MsiExec.exe /X " + ClientGuid + " /qn", log);
             Assert.Equal(new[] { "TerminateOutlookProcessTree.bat" }, Directory.GetFiles(WorkDir).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void TalkativeScripts_RunEndsWithTheirOutputLogged()
+        {
+            Installed(Uninstall, "EdgeAttachmentStore", StoreGuid);
+            File.WriteAllText(Path.Combine(WorkDir, "TerminateOutlookProcessTree.bat"), "seq 20000\n");
+            Tool("MsiExec.exe", "seq 30000");
+            string log = Run("-uninstall");
+            Assert.Contains("\n19999\n20000\n", log);
+            Assert.Contains("\n29999\n30000\n", log);
+            Assert.Contains("Uninstall script is removed: uninstall.bat", log);
+        }
+
+        [Fact]
+        public void EntryWithoutUninstallString_SearchGoesOnToTheNextEntry()
+        {
+            Installed(Uninstall, "EdgeAttachmentStore", StoreGuid);
+            Installed(Uninstall, "EdgeAttachmentStore", ClientGuid);
+            // The entry that the search meets first loses its UninstallString.
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Uninstall))
+            using (RegistryKey first = key.OpenSubKey(key.GetSubKeyNames()[0], true))
+            {
+                first.DeleteValue("UninstallString");
+            }
+            BesideTerminateScript();
+            string log = Run("-uninstall");
+            Assert.Equal(1, Count(log, "uninstall -- MsiExec.exe /X "));
         }
 
         [Fact]

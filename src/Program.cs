@@ -206,7 +206,7 @@ namespace CVEdgeDriveAddinConfigBuilder
                 }
                 // A missing LoadBehavior value defaults to 0, reads as "0", and is then set to 3.
                 string lbval = key.GetValue(valueName, 0).ToString();
-                if (lbval != "3")
+                if (lbval != value.ToString())
                 {
                     key.SetValue(valueName, value, RegistryValueKind.DWord);
                     logMsg(func, String.Format("{0} under key {1} is reset from {2} to {3}.", valueName, keypath, lbval, value));
@@ -357,7 +357,7 @@ namespace CVEdgeDriveAddinConfigBuilder
             }
             using (StreamWriter outFile = File.AppendText(scriptFile))
             {
-                outFile.WriteLine(String.Format("{0}",uninstallString));
+                outFile.WriteLine(uninstallString);
                 outFile.Flush();
                 outFile.Close();
             }
@@ -483,8 +483,7 @@ namespace CVEdgeDriveAddinConfigBuilder
                             // that holds an UninstallString wins.
                             if (displayName != null && displayName.ToString() == AppName && uninstallKey.GetValue("UninstallString") != null)
                             {
-                                displayName = uninstallKey.GetValue("UninstallString");
-                                uninstallString = displayName.ToString();
+                                uninstallString = uninstallKey.GetValue("UninstallString").ToString();
                                 logMsg("FindInstalled", " uninstallString is " + uninstallString);
                                 return true;
                             }
